@@ -32,10 +32,10 @@ internal sealed class LauncherText {
   internal static string Resolve(string? selection, CultureInfo osCulture) {
     // An explicit selection overrides the host OS culture.
     if (!string.IsNullOrWhiteSpace(selection) && selection != Automatic) {
-      // Name comes back in its canonical casing, so "DEDE" resolves to "deDE"; an unknown
+      // Code comes back in its canonical casing, so "DEDE" resolves to "deDE"; an unknown
       // selection falls through to the OS culture.
       var requested = ClientLocale.Choices.FirstOrDefault(x =>
-        x.Name.Equals(selection, StringComparison.OrdinalIgnoreCase)).Name;
+        x.Code.Equals(selection, StringComparison.OrdinalIgnoreCase)).Code;
       if (requested is not null) return requested;
     }
 
@@ -68,8 +68,8 @@ internal sealed class LauncherText {
     var catalogs = JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(stream)!;
     var keys = catalogs["enUS"].Keys.ToHashSet();
     // enGB is skipped because it reads the enUS catalogue.
-    foreach (var choice in ClientLocale.Choices.Where(x => x.Name != "enGB")) {
-      if (!catalogs.TryGetValue(choice.Name, out var catalog) || !keys.SetEquals(catalog.Keys)
+    foreach (var choice in ClientLocale.Choices.Where(x => x.Code != "enGB")) {
+      if (!catalogs.TryGetValue(choice.Code, out var catalog) || !keys.SetEquals(catalog.Keys)
           || catalog.Values.Any(string.IsNullOrWhiteSpace))
         throw new InvalidDataException($"Incomplete launcher translation: {choice.Name}");
       // Comparing minimum argument counts catches a translation that drops or adds a placeholder
