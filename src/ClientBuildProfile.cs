@@ -19,7 +19,7 @@ internal static class ClientBuildProfiles
     {
         var info = FileVersionInfo.GetVersionInfo(executable);
         // A file without a version resource reads as all zeros, so it has no build number either.
-        if (info.FilePrivatePart <= 0)
+        if (info.FilePrivatePart == 0)
             throw new InvalidDataException($"{executable} has no client build number in its file version.");
         return new($"{info.FileMajorPart}.{info.FileMinorPart}.{info.FileBuildPart}.{info.FilePrivatePart}",
             info.FilePrivatePart);
