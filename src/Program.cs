@@ -48,24 +48,25 @@ internal static class Program
         string root = CascUpdateStatus.ResolveInstallRoot(options.GetValueForOption(LaunchOptions.GamePath)!);
         string branch = ClientBuildProfiles.BranchDirectory(root);
         string config = options.GetValueForOption(LaunchOptions.GameConfig)!;
+        string configPath = Path.Combine(branch, "WTF", config);
         if (options.GetValueForOption(LaunchOptions.ChooseLocale))
         {
-            ClientLocale.EnsureConfigured(Path.Combine(branch, "WTF", config),
+            ClientLocale.EnsureConfigured(configPath,
                 options.GetValueForOption(LaunchOptions.Locale),
                 options.GetValueForOption(LaunchOptions.BgsPortal), true);
             return 0;
         }
-        return Play(options, root, branch, config);
+        return Play(options, root, branch, config, configPath);
     }
 
     /// <summary>Verifies the client and its startup metadata, settles its language, then starts it.</summary>
-    private static int Play(ParseResult options, string root, string branch, string config)
+    private static int Play(ParseResult options, string root, string branch, string config, string configPath)
     {
         string executable = Path.Combine(branch, "WowB.exe");
         ClientBuildProfile profile = ClientBuildProfiles.Verify(executable);
         // Only a missing or wrong .flavor.info is rewritten; any other problem throws with its details.
         ClientInstallationMetadata.RepairFlavorIfSafe(root, executable, profile, Console.WriteLine);
-        ClientLocale.EnsureConfigured(Path.Combine(branch, "WTF", config),
+        ClientLocale.EnsureConfigured(configPath,
             options.GetValueForOption(LaunchOptions.Locale),
             options.GetValueForOption(LaunchOptions.BgsPortal));
         // The client reads its config from the file that -config names, relative to its branch folder.

@@ -50,15 +50,16 @@ static char *to_utf8(const uint16_t *text)
 }
 
 /*
- * Splits a command line into argv, whose words are stored after the pointers. The first word ends at the next quote if it starts
- * with one, else at white space. After it, 2n backslashes before a quote give n backslashes and the
- * quote opens or closes quoting; 2n+1 give n backslashes and a literal quote; other backslashes are
- * literal, and white space outside quotes ends a word.
+ * Splits a command line into argv, whose words are stored after the pointers. The first word ends
+ * at the next quote if it starts with one, else at white space. After it, 2n backslashes before a
+ * quote give n backslashes and the quote opens or closes quoting; 2n+1 give n backslashes and a
+ * literal quote; other backslashes are literal, and white space outside quotes ends a word.
  */
-static char **split(char *line)
+static char **split(const char *line)
 {
     size_t count = 0, length = strlen(line), slots = length / 2 + 2;
-    char **argv = malloc(slots * sizeof *argv + 2 * length + 2), *in = line;
+    const char *in = line;
+    char **argv = malloc(slots * sizeof *argv + 2 * length + 2);
     if (!argv) return NULL;
     char *out = (char *)(argv + slots);
     argv[count++] = out;
