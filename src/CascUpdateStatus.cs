@@ -108,7 +108,7 @@ internal static class CascUpdateStatus
         if (Path.GetFileName(Path.TrimEndingDirectorySeparator(root))
             .Equals("_classic_beta_", StringComparison.OrdinalIgnoreCase))
         {
-            var parent = Directory.GetParent(root);
+            var parent = Directory.GetParent(Path.TrimEndingDirectorySeparator(root));
             if (parent is not null) return parent.FullName;
         }
         return root;

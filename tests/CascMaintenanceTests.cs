@@ -18,6 +18,12 @@ public class CascMaintenanceTests
             File.ReadAllText(Path.Combine(root, "_classic_beta_", "WTF", "Config.wtf")));
         Assert.Contains($"casc-helper: install --root {root} --locale enUS --region eu --connections 8 --limit-mbps 2.5 " +
             "--stage critical --versions-url https://meta.test/versions --high-resolution", output);
+
+        // The branch folder, given with a trailing separator, still resolves to the install root.
+        (code, output, error) = Fixture.Run("--install", "--game-path",
+            Path.Combine(root, "_classic_beta_") + Path.DirectorySeparatorChar, "--locale", "enGB", "--portal", "host:1");
+        Assert.True(code == 0, error);
+        Assert.Contains($"casc-helper: install --root {root} --locale", output);
     }
 
     [Fact]
