@@ -24,7 +24,7 @@ internal static class ClientInstallationMetadata
         root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
         exePath = Path.GetFullPath(exePath);
         var issues = new List<ClientMetadataIssue>();
-        string? building = null, cdn = null;
+        string? buildConfigKey = null, cdnConfigKey = null;
         var clientDirectory = Path.GetDirectoryName(exePath);
         // Rejected before any file access: the executable must be named WowB.exe and sit directly
         // in the root or in root\_classic_beta_, otherwise nothing else is inspected.
@@ -46,32 +46,32 @@ internal static class ClientInstallationMetadata
             if (t.Rows.Any(r => r[active] is not ("0" or "1"))) throw new InvalidDataException("Active must be either 0 or 1.");
             // Inactive rows and rows for other products are ignored; more than one active beta row
             // is rejected instead of choosing one.
-            var active2 = t.Rows.Where(r => r[active] == "1" && r[product] == Product).ToArray();
-            if (active2.Length != 1) throw new InvalidDataException($"Expected exactly one active {Product} row; found {active2.Length}.");
-            var row = active2[0];
+            var activeRows = t.Rows.Where(r => r[active] == "1" && r[product] == Product).ToArray();
+            if (activeRows.Length != 1) throw new InvalidDataException($"Expected exactly one active {Product} row; found {activeRows.Length}.");
+            var row = activeRows[0];
             if (!row[versionColumn].Equals(verifiedProfile.Version, StringComparison.Ordinal)) throw new InvalidDataException($"Active version '{row[versionColumn]}' does not match verified WowB.exe {verifiedProfile.Version}.");
             // Both keys are lowercased here so the config paths built from them have a stable
             // case.
-            building = RequireHash(row[buildKey], "Build Key"); cdn = RequireHash(row[cdnKey], "CDN Key");
+            buildConfigKey = RequireHash(row[buildKey], "Build Key"); cdnConfigKey = RequireHash(row[cdnKey], "CDN Key");
         }
         catch (FileNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingBuildInfo, build, "The client build metadata is absent.")); }
         catch (DirectoryNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingBuildInfo, build, "The client build metadata is absent.")); }
         catch (UnsafeMetadataPathException ex) { issues.Add(new(ClientMetadataProblem.UnsafePath, build, ex.Message, false)); }
         catch (Exception ex) when (IsReadError(ex)) { issues.Add(new(ClientMetadataProblem.InvalidBuildInfo, build, ex.Message)); }
-        if (building != null)
+        if (buildConfigKey != null)
         {
-            var path = ConfigPath(root, building);
+            var path = ConfigPath(root, buildConfigKey);
             // The build name is accepted if it equals the verified version string, or has the
             // WOW-<build>patch<major.minor.patch>_ForeverBeta form; for example, version
             // 1.15.2.55140 with build 55140 matches "WOW-55140patch1.15.2_ForeverBeta".
-            try { var text = ReadHashedConfig(root, path, building); var buildName = ConfigValue(text, "build-name"); var product = ConfigValue(text, "build-uid"); if (product != Product) throw new InvalidDataException($"Build configuration product '{product}' is not {Product}."); var m = BuildName.Match(buildName); var version = Version.Parse(verifiedProfile.Version); var expectedVersion = $"{version.Major}.{version.Minor}.{version.Build}"; if (buildName != verifiedProfile.Version && !(m.Success && m.Groups["build"].Value == verifiedProfile.Build.ToString(CultureInfo.InvariantCulture) && m.Groups["version"].Value == expectedVersion)) throw new InvalidDataException($"Build configuration name '{buildName}' does not match verified WowB.exe {verifiedProfile.Version}."); }
+            try { var text = ReadHashedConfig(root, path, buildConfigKey); var buildName = ConfigValue(text, "build-name"); var product = ConfigValue(text, "build-uid"); if (product != Product) throw new InvalidDataException($"Build configuration product '{product}' is not {Product}."); var m = BuildName.Match(buildName); var version = Version.Parse(verifiedProfile.Version); var expectedVersion = $"{version.Major}.{version.Minor}.{version.Build}"; if (buildName != verifiedProfile.Version && !(m.Success && m.Groups["build"].Value == verifiedProfile.Build.ToString(CultureInfo.InvariantCulture) && m.Groups["version"].Value == expectedVersion)) throw new InvalidDataException($"Build configuration name '{buildName}' does not match verified WowB.exe {verifiedProfile.Version}."); }
             catch (FileNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingBuildConfig, path, "The referenced build configuration is absent.")); }
             catch (DirectoryNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingBuildConfig, path, "The referenced build configuration is absent.")); }
             catch (UnsafeMetadataPathException ex) { issues.Add(new(ClientMetadataProblem.UnsafePath, path, ex.Message, false)); }
             catch (Exception ex) when (IsReadError(ex)) { issues.Add(new(ClientMetadataProblem.InvalidBuildConfig, path, ex.Message)); }
         }
         // The CDN config is only checked for presence, size and MD5; its contents are not parsed.
-        if (cdn != null) { var path = ConfigPath(root, cdn); try { ReadHashedConfig(root, path, cdn); } catch (FileNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingCdnConfig, path, "The referenced CDN configuration is absent.")); } catch (DirectoryNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingCdnConfig, path, "The referenced CDN configuration is absent.")); } catch (UnsafeMetadataPathException ex) { issues.Add(new(ClientMetadataProblem.UnsafePath, path, ex.Message, false)); } catch (Exception ex) when (IsReadError(ex)) { issues.Add(new(ClientMetadataProblem.InvalidCdnConfig, path, ex.Message)); } }
+        if (cdnConfigKey != null) { var path = ConfigPath(root, cdnConfigKey); try { ReadHashedConfig(root, path, cdnConfigKey); } catch (FileNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingCdnConfig, path, "The referenced CDN configuration is absent.")); } catch (DirectoryNotFoundException) { issues.Add(new(ClientMetadataProblem.MissingCdnConfig, path, "The referenced CDN configuration is absent.")); } catch (UnsafeMetadataPathException ex) { issues.Add(new(ClientMetadataProblem.UnsafePath, path, ex.Message, false)); } catch (Exception ex) when (IsReadError(ex)) { issues.Add(new(ClientMetadataProblem.InvalidCdnConfig, path, ex.Message)); } }
         // .flavor.info is expected beside the executable, so it sits in the _classic_beta_ branch
         // when the executable does.
         var flavor = Path.Combine(clientDirectory!, ".flavor.info");
@@ -88,7 +88,7 @@ internal static class ClientInstallationMetadata
         catch (DecoderFallbackException ex) { issues.Add(new(ClientMetadataProblem.InvalidFlavor, flavor, ex.Message, true)); }
         catch (UnsafeMetadataPathException ex) { issues.Add(new(ClientMetadataProblem.UnsafePath, flavor, ex.Message, false)); }
         catch (Exception ex) when (IsReadError(ex)) { issues.Add(new(ClientMetadataProblem.InvalidFlavor, flavor, ex.Message)); }
-        return new(issues.ToArray(), building, cdn);
+        return new(issues.ToArray(), buildConfigKey, cdnConfigKey);
     }
 
     internal static ClientMetadataInspection RequireValid(string root, string exePath, ClientBuildProfile verifiedProfile) { var result = Inspect(root, exePath, verifiedProfile); if (!result.IsValid) throw InvalidInstallation(result); return result; }
